@@ -28,7 +28,7 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        var login = new Views.LoginWindow(message: msg, getGraceSession: () =>
+        var login = new Views.LoginWindow(message: msg, offline: () =>
         {
             // Offers no fallback session unless offline grace is allowed, and also none when
             // loading it throws AuthError.

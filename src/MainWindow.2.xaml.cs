@@ -357,10 +357,10 @@ public partial class MainWindow : Window
         var still = new List<string>();
         try
         {
-            // Each running terminal gets a release for 120 seconds, keyed by lq(exe), and the
+            // Each running terminal gets a release for 120 seconds, keyed by SnapKey(exe), and the
             // closes start 1.5 s later.
             foreach (var exe in running)
-                reader.Send(new Dictionary<string, object?> { ["cmd"] = "release", ["path"] = lq(exe), ["seconds"] = 120 });
+                reader.Send(new Dictionary<string, object?> { ["cmd"] = "release", ["path"] = SnapKey(exe), ["seconds"] = 120 });
             await Task.Delay(1500);
 
             // Ask them all at once: ten terminals each waiting to exit must not queue up.
@@ -372,10 +372,10 @@ public partial class MainWindow : Window
 
             // Whatever did not close gets its release undone.
             foreach (var (exe, _) in results.Where(r => !r.ok))
-                reader.Send(new Dictionary<string, object?> { ["cmd"] = "resume", ["path"] = lq(exe) });
+                reader.Send(new Dictionary<string, object?> { ["cmd"] = "resume", ["path"] = SnapKey(exe) });
             // Only terminals that closed leave the view. The ones that failed were sent resume
             // just above.
-            RemoveTerminals(results.Where(r => r.ok).Select(r => lq(r.exe)));
+            RemoveTerminals(results.Where(r => r.ok).Select(r => SnapKey(r.exe)));
         }
         finally
         {

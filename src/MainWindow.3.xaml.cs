@@ -45,8 +45,8 @@ public partial class MainWindow : Window
             // Example: trades at +120 and -30 give pl 90. That hits a target of 80, while a loss
             // limit of 100 is hit only once pl falls to -100 or below.
             var pl = trades.Sum(t => t.ProfitUsd);
-            var hitTarget = b.Value.target is { } tg && pl >= tg;
-            var hitLimit = b.Value.loss is { } l && pl <= -l;
+            var hitTarget = b.Value.Target is { } tg && pl >= tg;
+            var hitLimit = b.Value.Stop is { } l && pl <= -l;
             if (!hitTarget && !hitLimit) continue;
 
             basketFired.Add(key); // a basket is one shot: it must be re-armed before it closes again
@@ -102,9 +102,9 @@ public partial class MainWindow : Window
             return;
         // A missing message from MT5 falls back to a fixed text.
         if (!res.Ok)
-            alerts.Push("danger", "Basket close: not closed", info.tag + ": " + (res.Message ?? "MT5 refused") + ". Close it in MT5.");
+            alerts.Push("danger", "Basket close: not closed", info.Label + ": " + (res.Message ?? "MT5 refused") + ". Close it in MT5.");
         // Clear the fired baskets once the last close answers, so they can fire again.
-        if (!ruleInflight.Values.Any(v => v.kind == "basket"))
+        if (!ruleInflight.Values.Any(v => v.Kind == "basket"))
             basketFired.Clear();
     }
 
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             return;
         }
         // A cancelled or closed dialog returns false or null, and nothing changes.
-        if (!new MissingRiskDialog(this, settings, connected, force: true).ShowDialog().GetValueOrDefault()) return;
+        if (!new MissingRiskDialog(this, settings, connected, editAll: true).ShowDialog().GetValueOrDefault()) return;
         // Clearing `limitCache` keeps `Render` from reusing values worked out under the old risk
         // settings.
         limitCache.Clear();
@@ -300,7 +300,7 @@ public partial class MainWindow : Window
         // Cells with an empty asset cannot carry a warning.
         if (icon.DataContext is not TradeCellVM { Asset: not "" } cell) return;
 
-        if (TargetsFor(rv.Snapshot.Path, cell.Asset) is not { } targets) return;
+        if (TargetsFor(rv.Snapshot.Path, cell.Asset, null) is not { } targets) return;
         var dlg = new AddWarningDialog(this, cell.Asset, targets);
         if (dlg.ShowDialog() != true) return;
 
@@ -338,7 +338,7 @@ public partial class MainWindow : Window
     // A menu in a popup that closes on the first click outside it.
 
     static void ShowThemedMenu(FrameworkElement target, PlacementMode placement,
-        IEnumerable<ThemedItem?> items)
+        params IEnumerable<ThemedItem?> items)
     {
         // StaysOpen false closes the popup on the first click outside it; AllowsTransparency is
         // set alongside the fade animation.

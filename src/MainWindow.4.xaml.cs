@@ -15,7 +15,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using MT5TradeManager.Core;
-using MT5TradeManager.Models;
 using MT5TradeManager.Services;
 using MT5TradeManager.ViewModels;
 using MT5TradeManager.Views;

@@ -103,7 +103,4 @@ public partial class MainWindow
             JournalStatus.Text = $"Showing {cell.Symbol} on {s.DisplayName}";
         }
     }
-
-    /// <summary>One item in a popup menu: a glyph, the label, a sub-label, and a click action.</summary>
-    public sealed record ThemedItem(string Glyph, string Label, string Note, Action? Click);
 }

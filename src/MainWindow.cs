@@ -391,8 +391,8 @@ public partial class MainWindow
         void Pick(string label, string? kind)
         {
             var item = new MenuItem { Header = label, IsCheckable = true, IsChecked = limits.Kind == kind };
-            // Writes through settings.Account(s.Key) when clicked, then saves and redraws.
-            item.Click += (_, _) => { settings.Account(s.Key).Kind = kind; settings.Save(); Render(); };
+            // Stores the kind through SetAccount when clicked, then redraws.
+            item.Click += (_, _) => { var a = settings.Account(s.Key); a.Kind = kind; settings.SetAccount(s.Key, a); Render(); };
             menu.Items.Add(item);
         }
         Pick("♛  Prop firm account", "prop");

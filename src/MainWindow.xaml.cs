@@ -28,7 +28,6 @@ public partial class MainWindow : Window
 
     private Session session;
 
-    bool Online { get; }
     bool Locked => subscriptionLocked || updateLocked || offlineLocked;
     private readonly Settings settings = new();
     /// <summary>
@@ -96,7 +95,7 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly HashSet<string> seenTerminals = new(StringComparer.OrdinalIgnoreCase);
 
-    private readonly Dictionary<string, (string Path, long Ticket, string Kind, string Label)> ruleInflight = [];
+    private readonly Dictionary<string, (string AccountKey, long Ticket, string Label, string Kind)> ruleInflight = [];
     private readonly Dictionary<string, double> ruleSentAt = [];
     private readonly HashSet<string> ruleBlockedWarned = [];
     private readonly Dictionary<string, string> tpInflight = [];
@@ -166,7 +165,7 @@ public partial class MainWindow : Window
         Every(TimeSpan.FromSeconds(1), Render);
         Every(TimeSpan.FromSeconds(StaleSeconds), DropClosedTerminals);
         Every(TimeSpan.FromMilliseconds(300), CheckOrderForms);
-        Every(TimeSpan.FromMinutes(StaleSeconds), () => { if (Online) CheckPhone(false); });
+        Every(TimeSpan.FromMinutes(PhoneCheckMinutes), () => { if (Online) CheckPhone(false); });
         Every(TimeSpan.FromMinutes(RecheckMinutes), () => { if (Online) Recheck(); });
         Loaded += (_, _) => { if (Online) CheckPhone(true); };
         // Closing the main window disposes the reader and ends the whole application, not just

@@ -65,13 +65,13 @@ public sealed class Alerts(Settings settings, System.Windows.Window owner)
         foreach (var e in s.Events)
             switch (e.Reason)
             {
-                case "TP":
+                case "tp":
                     Push("good", "Take profit hit · " + root, $"{e.Symbol} closed at TP: {Fmt.Money(e.ProfitUsd, true)}");
                     break;
-                case "SL":
+                case "sl":
                     Push("danger", "Stop loss hit · " + root, $"{e.Symbol} closed at SL: {Fmt.Money(e.ProfitUsd, true)}");
                     break;
-                // Any reason other than "TP" or "SL" is reported as a stop out.
+                // Any reason other than "tp" or "sl" is reported as a stop out.
                 default:
                     Push("danger", "Stop out · " + root, $"{e.Symbol} closed by the broker: {Fmt.Money(e.ProfitUsd, true)}");
                     break;

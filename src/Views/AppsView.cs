@@ -8,6 +8,7 @@
  * limits repeat requests per path.
  */
 using System.Diagnostics;
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

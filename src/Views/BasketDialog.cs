@@ -63,8 +63,8 @@ public sealed class BasketDialog : Window
             }, 1);
             // A missing basket entry or an unset limit shows as an empty box, not as zero.
             var b = settings.Basket(key);
-            var close = Ui.Box(b?.CloseAt is { } c ? Fmt.Num(c) : "", 100);
-            var max = Ui.Box(b?.MaxLoss is { } m ? Fmt.Num(m) : "", 100);
+            var close = Ui.Box(b?.Target is { } c ? Fmt.Num(c) : "", 100);
+            var max = Ui.Box(b?.Stop is { } m ? Fmt.Num(m) : "", 100);
             Cell(close, 2); Cell(max, 3);
             boxes.Add((key, name, close, max));
         }

@@ -112,7 +112,7 @@ public sealed class CopyRuleDialog : Window
             // Any mode other than the three listed, such as a multiplier mode, falls through to
             // the "× Factor" caption.
             valueCaption.Text = mode switch { "fixed" => "Lots", "risk_pct" => "Risk %", "risk_usd" => "Risk $", _ => "× Factor" };
-            valueHint.Text = CopyRule.LotModes.First(x => x.Key == mode).Hint +
+            valueHint.Text = CopyRule.LotModes.First(x => x.Value == mode).Hint +
                              (mode is "risk_pct" or "risk_usd" ? " Trades without a stop loss are skipped." : "");
         }
         // IsChecked was set before these handlers were attached, so the initial state needs the
@@ -174,7 +174,7 @@ public sealed class CopyRuleDialog : Window
             groupInfo.Text = source is null || receiver is null ? "Pick both accounts to see the symbol groups that apply."
                            : pairs.Count == 0 ? "No symbol group covers both of these brokers. Add them under Settings ▸ Symbol groups."
                            : "Copied as: " + string.Join(",  ", pairs.Select(p =>
-                               string.Equals(p.Source, p.Receiver, StringComparison.OrdinalIgnoreCase) ? p.Source : $"{p.Source} → {p.Receiver}")) +
+                               string.Equals(p.FromSymbol, p.ToSymbol, StringComparison.OrdinalIgnoreCase) ? p.FromSymbol : $"{p.FromSymbol} → {p.ToSymbol}")) +
                              ". Symbol lists and asset rules also match every symbol in a group.";
         }
         sourceBox.SelectionChanged += (_, _) => ShowGroups();

@@ -155,10 +155,15 @@ public partial class LoginWindow : Window
 
     private async Task Resume()
     {
-        // Only scheduled when cfg loaded. A null from Validate goes to Done's cancelled branch,
-        // which re-enables the button.
-        try { Done(await Auth.Validate(cfg!)); }
-        catch (AuthError e) { Failed(e); }
+        // Only scheduled when cfg loaded. A null from ResumeSession goes to Done's cancelled
+        // branch, which re-enables the button. When the server can't be reached, the offline
+        // grace session, if the app gives one, is used instead.
+        try { Done(await Auth.ResumeSession(cfg!)); }
+        catch (AuthError e)
+        {
+            if (e is not AccessDenied && offline?.Invoke() is { } grace) Done(grace);
+            else Failed(e);
+        }
     }
 
     private async void Google_Click(object sender, RoutedEventArgs e)
