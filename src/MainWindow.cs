@@ -287,9 +287,10 @@ public partial class MainWindow
             ruleRows[i].Show(rules[i], AccountByKey(rules[i].Source), AccountByKey(rules[i].Receiver), copier);
         NoRules.Visibility = rules.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        // The log is compared by count alone. Clearing it drops the count to zero, which also
-        // triggers a rebuild.
-        if (copier.Log.Count != shownLogCount)       // rebuild only when something was appended
+        // The log is compared by count. Clearing it drops the count to zero, which also triggers a
+        // rebuild; once the engine keeps its newest 300, the count stays put, so a full log is
+        // always rebuilt.
+        if (copier.Log.Count != shownLogCount || copier.Log.Count >= 300)
         {
             shownLogCount = copier.Log.Count;
             // The list is reversed so the newest entry is on top, and any level other than good,

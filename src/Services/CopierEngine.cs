@@ -341,6 +341,7 @@ public sealed class CopierEngine
                 // receiver snapshot, so for 6 s a missing trade is waited for.
                 if (now - link.Created < OpenGraceSeconds) continue;        // just opened, not arrived yet
                 links.Remove(key);
+                watchedFrom[rule.Id].Add(link.SrcTicket);                // not copied again
                 // This is logged only when the source is still open; if both sides are gone, the
                 // link is dropped silently.
                 if (s != null) Add("info", $"{Name(rule)}: the copy of {link.Symbol} was closed on the receiver (SL, TP or by hand)");

@@ -16,6 +16,7 @@ import json
 import math
 import os
 import random
+import re
 import sys
 import threading
 import time
@@ -222,9 +223,16 @@ class Terminal:
         return {"ok": True, "ticket": t["ticket"], "symbol": t["symbol"], "volume": volume,
                 "price": price, "profit": profit, "gone": gone}
 
+    def resolve(self, name):
+        """This terminal's spelling of a symbol: the name itself, else the one whose letters before
+        a broker suffix (".r", "m", "#") are the same."""
+        def root(n):
+            return re.split(r"[.#_]", n)[0].rstrip("abcdefghijklmnopqrstuvwxyz").upper()
+        return name if name in self.symbols else next((n for n in self.symbols if root(n) == root(name)), name)
+
     def size(self, c):
         """Works out an order from its risk or lots and its stops, without trading."""
-        name = c.get("map") or c.get("symbol")
+        name = self.resolve(c.get("map") or c.get("symbol") or "")
         s = self.symbols.get(name)
         if s is None:
             return fail("%s isn't offered by %s" % (name, self.account["company"]))
