@@ -191,10 +191,10 @@ namespace MT5TradeManager.Core
             System.Globalization.CultureInfo.InvariantCulture;
 
         /// <summary>
-        /// Money(-1234.5) gives "-$1,234.50" and Money(12) gives "+$12.00". With signed false the
-        /// plus is dropped, and zero never gets a sign.
+        /// Money(-1234.5) gives "-$1,234.50" and Money(12) gives "$12.00". With signed true a gain
+        /// gets a plus too, and zero never gets a sign.
         /// </summary>
-        public static string Money(double? v, bool signed = true)
+        public static string Money(double? v, bool signed = false)
         {
             if (v is not { } x) return "-";          // No value, so nothing to show
             var sign = signed ? (x > 0 ? "+" : x < 0 ? "-" : "") : (x < 0 ? "-" : "");

@@ -43,6 +43,13 @@ public class LimitsTests
     }
 
     [Fact]
+    public void Money_gets_a_plus_only_where_a_caller_asks_for_one()
+    {
+        Assert.Equal(("$100,250.00", "-$492.09", "+$12.50", "$0.00"),
+                     (Fmt.Money(100250), Fmt.Money(-492.09), Fmt.Money(12.5, true), Fmt.Money(0, true)));
+    }
+
+    [Fact]
     public void Breach_is_claimed_only_when_every_stop_is_valued_and_the_history_is_in()
     {
         var noStop = Limits(Account("Beta Markets", Stop(-9000), Stop(null, sl: 0)));
