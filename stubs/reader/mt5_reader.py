@@ -2,8 +2,11 @@
 
 src/Services/ReaderService.cs runs it as reader/mt5_reader.py from the app's folder when the build
 embeds no reader exe. The terminals, accounts, symbols, open trades, pending orders and closed
-trades it simulates are read from terminals.json next to this file and kept in memory: prices drift
-a little, pending orders fill, stops and take profits close trades, and commands change the state.
+trades it simulates are read from terminals.json next to this file: prices drift a little, pending
+orders fill, stops and take profits close trades, and commands change the state. Like real
+terminals, they keep that state across a restart of the reader: it is written to reader_state.json
+next to this file as it changes, and a run starts from that file when it exists (delete it to start
+afresh from terminals.json).
 
 Out (stdout): about every two seconds one snapshot line per terminal, in the JSON of Snapshot
 (src/Core/models.cs), and one {"path", "result"} line per answered command.
@@ -11,7 +14,6 @@ In (stdin): one JSON command per line (symbols, modify, close, open, size, histo
 resume). release and resume are not answered; a line that is not a JSON object is ignored.
 DORVEZA_ONLY_TERMINAL in the environment confines it to the terminal with that exe path.
 """
-import itertools
 import json
 import math
 import os
@@ -22,13 +24,15 @@ import threading
 import time
 
 TERMINALS = os.path.join(os.path.dirname(os.path.abspath(__file__)), "terminals.json")
+STATE = os.path.join(os.path.dirname(os.path.abspath(__file__)), "reader_state.json")
 TICK_SECONDS = 2.0
 DRIFT = 0.0002             # standard deviation of one tick's relative price move
 STEP = 0.01                # volume step and smallest lot of every symbol
 ORDER_KEYS = ("ticket", "symbol", "kind", "side", "volume", "price_open", "sl", "tp")
+SAME_SYMBOLS = {"GOLD": "XAUUSD", "DJ30": "US30"}   # names brokers give the same symbol
 
 lock = threading.Lock()    # one command or one tick at a time, and whole lines on stdout
-tickets = itertools.count(9000001)
+next_ticket = 9000001
 
 
 def emit(line):
@@ -67,9 +71,12 @@ class Terminal:
         self.offset = config.get("server_offset_hours", 0) * 3600
         self.symbols = config["symbols"]
         self.flags = {k: config.get(k, True) for k in ("connected", "algo_trading", "expert_allowed")}
-        self.peak = self.account["balance"]
+        self.peak = config.get("peak", self.account["balance"])
         self.released_until = 0.0
-        self.events, self.deals, self.history = [], [], []
+        self.events, self.deals, self.history = [], config.get("deals", []), config.get("closed", [])
+        if "closed" in config:  # the state an earlier run saved: its trades and orders as they were left
+            self.trades, self.orders = config["trades"], config["orders"]
+            return
         now = self.server_now()
         self.trades = [self.position(t, now - t["hours_ago"] * 3600) for t in config["trades"]]
         self.orders = [dict(o, magic=0, comment="") for o in config["orders"]]
@@ -80,6 +87,12 @@ class Terminal:
             t["realized"] = round(self.value(t, h["price_close"], t["volume"]), 2)
             self.deals.append([closed_at, t["realized"]])
             self.record(t, h["price_close"], closed_at, h.get("reason", ""))
+
+    def state(self):
+        """Everything a later run starts from, in the form __init__ reads."""
+        return {"path": self.path, "data_path": self.data_path, "server_offset_hours": self.offset / 3600,
+                **self.flags, "account": self.account, "symbols": self.symbols, "peak": self.peak,
+                "trades": self.trades, "orders": self.orders, "closed": self.history, "deals": self.deals}
 
     def server_now(self):
         return time.time() + self.offset
@@ -103,8 +116,9 @@ class Terminal:
             "magic": t["magic"], "comment": t["comment"], "reason": reason})
 
     def close(self, t, volume, price, reason):
-        """Closes volume of trade t at price: one deal, one close event, and the closed trade in
-        the history once nothing of it is left."""
+        """Closes volume of trade t at price: one deal, the closed trade in the history once
+        nothing of it is left, and a close event when the terminal closed it by itself (a reason:
+        "sl", "tp" or "so"); a close by command is told by its reply."""
         profit = round(self.value(t, price, volume), 2)
         now = self.server_now()
         self.account["balance"] = round(self.account["balance"] + profit, 2)
@@ -116,8 +130,9 @@ class Terminal:
         if gone:
             self.trades.remove(t)
             self.record(t, price, now, reason)
-        self.events.append({"ticket": t["ticket"], "type": t["side"].lower(), "symbol": t["symbol"],
-                            "reason": reason, "profit_usd": profit})
+        if reason:
+            self.events.append({"ticket": t["ticket"], "type": t["side"].lower(), "symbol": t["symbol"],
+                                "reason": reason, "profit_usd": profit})
         return profit, gone
 
     def equity(self):
@@ -225,9 +240,10 @@ class Terminal:
 
     def resolve(self, name):
         """This terminal's spelling of a symbol: the name itself, else the one whose letters before
-        a broker suffix (".r", "m", "#") are the same."""
+        a broker suffix (".r", "m", "#") are the same, with GOLD taken as XAUUSD and DJ30 as US30."""
         def root(n):
-            return re.split(r"[.#_]", n)[0].rstrip("abcdefghijklmnopqrstuvwxyz").upper()
+            n = re.split(r"[.#_]", n)[0].rstrip("abcdefghijklmnopqrstuvwxyz").upper()
+            return SAME_SYMBOLS.get(n, n)
         return name if name in self.symbols else next((n for n in self.symbols if root(n) == root(name)), name)
 
     def size(self, c):
@@ -264,12 +280,13 @@ class Terminal:
         return res
 
     def open(self, c):
+        global next_ticket
         res = self.size(c)
         if not res["ok"]:
             return res
         if reason := self.blocked():
             return fail(reason)
-        res["ticket"] = next(tickets)
+        res["ticket"], next_ticket = next_ticket, next_ticket + 1
         t = {"ticket": res["ticket"], "symbol": res["symbol"], "side": c.get("side", "BUY").upper(),
              "volume": res["volume"], "price_open": res["price"], "sl": res["sl"], "tp": res["tp"],
              "magic": c.get("magic") or 0, "comment": c.get("comment") or ""}
@@ -287,7 +304,15 @@ class Terminal:
         return {"ok": True, "trades": rows[:limit], "cash": [], "more": len(rows) > limit}
 
 
-def listen(terminals, done):
+def save(everything):
+    """Writes the state of every terminal, also those this run is not confined to, through a
+    temporary file, so that a reader stopped while writing leaves the last whole state."""
+    with open(STATE + ".tmp", "w", encoding="utf-8") as f:
+        json.dump({"next_ticket": next_ticket, "terminals": [t.state() for t in everything]}, f)
+    os.replace(STATE + ".tmp", STATE)
+
+
+def listen(terminals, everything, done):
     for line in sys.stdin:
         try:
             c = json.loads(line)
@@ -307,23 +332,28 @@ def listen(terminals, done):
             else:
                 res = t.answer(c) if t else fail("No MT5 terminal at %s" % path)
                 emit({"path": path, "result": {"id": c.get("id"), "cmd": c.get("cmd"), "message": "", **res}})
+                save(everything)
     done.set()
 
 
 def main():
-    with open(TERMINALS, encoding="utf-8") as f:
-        terminals = [Terminal(t) for t in json.load(f)["terminals"]]
+    global next_ticket
+    with open(STATE if os.path.exists(STATE) else TERMINALS, encoding="utf-8") as f:
+        saved = json.load(f)
+    next_ticket = saved.get("next_ticket", next_ticket)
+    everything = terminals = [Terminal(t) for t in saved["terminals"]]
     only = os.environ.get("DORVEZA_ONLY_TERMINAL")
     if only is not None:
         terminals = [t for t in terminals if t.path.lower() == only.lower()]
     done = threading.Event()
-    threading.Thread(target=listen, args=(terminals, done), daemon=True).start()
+    threading.Thread(target=listen, args=(terminals, everything, done), daemon=True).start()
     while not done.is_set():
         with lock:
             for t in terminals:
                 t.tick()
                 if time.time() >= t.released_until:
                     emit(t.snapshot())
+            save(everything)
         done.wait(TICK_SECONDS)
 
 
