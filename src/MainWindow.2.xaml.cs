@@ -277,8 +277,8 @@ public partial class MainWindow : Window
     /// account by themselves and show up in Trade Manager once they have.</summary>
     async void StartTerminals_Click(object sender, MouseButtonEventArgs e)
     {
-        // Blocks a second start, and any start while a restart is running.
-        if (startingTerminals || restartingTerminals) return;
+        // Blocks a second start, and any start while a restart or a close is running.
+        if (startingTerminals || restartingTerminals || closingTerminals) return;
         var terms = TerminalLauncher.List(settings);
         var configured = terms.Where(t => !t.Ignored).Select(t => t.Exe).ToList();
         // Ignored terminals don't count. The message tells an empty list apart from a list where

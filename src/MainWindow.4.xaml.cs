@@ -100,7 +100,7 @@ public partial class MainWindow : Window
             BorderBrush = (Brush)Application.Current.FindResource("Divider")!, BorderThickness = new Thickness(1),
             Padding = new Thickness(0, 4, 0, 4), Margin = new Thickness(0, 0, 8, 8), CornerRadius = new CornerRadius(4),
             Effect = new System.Windows.Media.Effects.DropShadowEffect()
-            { BlurRadius = StaleSeconds, ShadowDepth = 2, Opacity = 0.5 },
+            { BlurRadius = 10, ShadowDepth = 2, Opacity = 0.5 },
         };
     }
 

@@ -80,6 +80,9 @@ public partial class MainWindow
             return;
         }
 
+        // The request's write time tells it apart from a newer click's request for this account.
+        var written = File.GetLastWriteTimeUtc(file);
+
         // A negative result from ShowOnlyTerminal counts as the window not being found; the
         // request file stays in place either way.
         bool shown = Win32.ShowOnlyTerminal(s.Path) >= 0;
@@ -88,6 +91,8 @@ public partial class MainWindow
             : $"Couldn't find the MT5 window of {s.DisplayName}";
 
         await Task.Delay(3000);
+        // A newer request replaced this one: its own click checks it.
+        if (File.Exists(file) && File.GetLastWriteTimeUtc(file) != written) return;
 
         // A file still present after the wait means nothing took the request; it is removed,
         // ignoring any failure, so no old request lingers.

@@ -34,17 +34,24 @@ public sealed class Settings
         ["toast"] = true,
     };
 
+    /// <summary>
+    /// Set when the settings file exists but couldn't be read (locked or access denied), so Save
+    /// leaves it as it is instead of overwriting it with the defaults.
+    /// </summary>
+    private readonly bool unread;
+
     public Settings()
     {
         try
         {
             // A JsonNode can have only one parent, so each value is detached from the parsed
             // object before it moves into data. ToList copies the pairs first because the loop
-            // changes the collection. A missing or unparsable file leaves the defaults in place.
+            // changes the collection. A missing, unreadable or unparsable file leaves the defaults
+            // in place.
             if (File.Exists(Path) && JsonNode.Parse(File.ReadAllText(Path)) is JsonObject loaded)
                 foreach (var kv in loaded.ToList()) { loaded.Remove(kv.Key); data[kv.Key] = kv.Value; }
         }
-        catch (Exception) { }
+        catch (Exception e) { unread = e is IOException or UnauthorizedAccessException; }
         // These repairs run even after a failed load; the "!" and casts in later members depend on
         // these three nodes having the right type.
         if (data["accounts"] is not JsonObject) data["accounts"] = new JsonObject();
@@ -447,12 +454,15 @@ public sealed class Settings
 
     private void Save()
     {
+        if (unread) return;
         try
         {
-            // The whole document is rewritten with indentation. Only IOException is caught, and
-            // the in-memory change stays in place even when the write fails.
+            // The whole document is rewritten with indentation, through a temporary file and a
+            // move, so an interrupted write never leaves a cut-off file. Only IOException is
+            // caught, and the in-memory change stays in place even when the write fails.
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
-            File.WriteAllText(Path, data.ToJsonString(SaveOpts));
+            File.WriteAllText(Path + ".tmp", data.ToJsonString(SaveOpts));
+            File.Move(Path + ".tmp", Path, true);
         }
         catch (IOException) { }
     }

@@ -51,7 +51,8 @@ public static class SymbolGroups
         Secondaries = g.Secondaries.Select(s => new BrokerSymbol { Broker = s.Broker, Symbol = s.Symbol }).ToList(),
     }).ToList();
 
-    public static void Replace(List<SymbolGroup> list)
+    /// <summary>False when the groups couldn't be written: they apply for this run only.</summary>
+    public static bool Replace(List<SymbolGroup> list)
     {
         // The new groups take effect before saving, so they stay in use for this run even if the
         // write fails.
@@ -63,8 +64,9 @@ public static class SymbolGroups
             // file is only replaced by a complete write.
             File.WriteAllText(FilePath + ".tmp", JsonSerializer.Serialize(list, Json));
             File.Move(FilePath + ".tmp", FilePath, true);
+            return true;
         }
-        catch (Exception) { }
+        catch (Exception) { return false; }
     }
 
     /// <summary>

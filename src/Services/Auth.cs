@@ -192,16 +192,15 @@ public static class Auth
                 ["state"] = state,
                 ["prompt"] = "select_account",
             }.Select(kv => kv.Key + "=" + Uri.EscapeDataString(kv.Value)));
-        // UseShellExecute hands the URL to the user's default browser instead of trying to run it
-        // as a program.
-        Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-
         // The linked source fires on the caller's cancel or after five minutes, whichever comes
         // first, and stops the pending accept or read.
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         timeout.CancelAfter(TimeSpan.FromMinutes(5));
         try
         {
+            // UseShellExecute hands the URL to the user's default browser instead of trying to run
+            // it as a program. It runs inside the try, so a failed launch still stops the listener.
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
             while (true)
             {
                 using var client = await listener.AcceptTcpClientAsync(timeout.Token);

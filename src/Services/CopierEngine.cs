@@ -369,9 +369,6 @@ public sealed class CopierEngine
             }
             else if (s.Volume < link.LastSrcVol - 1e-9)
             {
-                // LastSrcVol is updated even when partial closes are off, so a later increase is
-                // measured against the reduced size.
-                link.LastSrcVol = s.Volume;
                 if (rule.PartialCloses && link.SrcVol0 > 0)
                 {
                     // Example: a copy opened as 1.0 source lots to 0.5 receiver lots, with the
@@ -383,13 +380,18 @@ public sealed class CopierEngine
                     var close = Math.Round(t.Volume - target, 8);
                     if (close > 0)
                     {
+                        // The new source volume is recorded when the reply confirms the close, so
+                        // a close that can't be queued, is refused or gets no reply is sent again.
                         Command(rule, link, recvPath, "close",
                                 new() { ["ticket"] = link.RecvTicket, ["volume"] = close },
-                                $"partial close {Fmt.Num(close)} of {t.Symbol} (source now {Fmt.Num(s.Volume)} lots)");
+                                $"partial close {Fmt.Num(close)} of {t.Symbol} (source now {Fmt.Num(s.Volume)} lots)", s);
                         // SL/TP changes for this link wait until a sync after the close reply.
                         continue;
                     }
                 }
+                // LastSrcVol is updated even when partial closes are off, so a later increase is
+                // measured against the reduced size.
+                link.LastSrcVol = s.Volume;
             }
             // SL and TP: source changed them → move ours to the same levels.
             if (rule.SyncSlTp && (s.Sl != link.LastSl || s.Tp != link.LastTp))
@@ -401,19 +403,19 @@ public sealed class CopierEngine
                     args["sl"] = Level(rule, s.Sl, s.PriceOpen);
                 if (rule.CopyTp && s.Tp != link.LastTp)
                     args["tp"] = Level(rule, s.Tp, s.PriceOpen);
-                // The levels are recorded before any reply arrives, so each difference seen is
-                // sent once.
-                link.LastSl = s.Sl;
-                link.LastTp = s.Tp;
                 // args always holds the ticket, so a count above 1 means at least one level was
                 // added.
                 if (args.Count > 1)                              // something actually changed
                 {
-                    Command(rule, link, recvPath, "modify", args, "update SL/TP on " + t.Symbol);
+                    // The levels are recorded when the reply confirms them, so a change that
+                    // can't be queued, is refused or gets no reply is sent again.
+                    Command(rule, link, recvPath, "modify", args, "update SL/TP on " + t.Symbol, s);
                     continue;
                 }
-                // nothing to send (TP not copied, or the source removed its stop):
-                // fall through so a missing stop below is still handled
+                // nothing to send (TP not copied, or the source removed its stop): the levels
+                // are recorded, and it falls through so a missing stop below is still handled
+                link.LastSl = s.Sl;
+                link.LastTp = s.Tp;
             }
             // The receiver's position has lost its stop: a trade without a stop must never
             // be left on the receiver.
@@ -500,10 +502,11 @@ public sealed class CopierEngine
         return Send(rule, recvPath, "open", args, t, $"{t.Side} {Fmt.Num(t.Volume)} {t.Symbol}");
     }
 
-    void Command(CopyRule rule, Link link, string path, string kind, Dictionary<string, object?> args, string text)
+    void Command(CopyRule rule, Link link, string path, string kind, Dictionary<string, object?> args, string text, Trade? source = null)
     {
-        // Only a queued command marks the link busy.
-        if (Send(rule, path, kind, args, null, text, link.SrcTicket))
+        // Only a queued command marks the link busy. The source trade, when given, is what OnResult
+        // records as acted on once the reply confirms the command.
+        if (Send(rule, path, kind, args, source, text, link.SrcTicket))
             link.BusyUntil = Now() + ReplySeconds;           // hold further changes until this lands
     }
 
@@ -580,10 +583,14 @@ public sealed class CopierEngine
                     // Gone means the position is fully closed. Otherwise the partial close landed,
                     // and clearing BusyUntil frees the link on the next sync.
                     if (res.Gone) links.Remove(key); else l.BusyUntil = 0;
+                    // A partial close records the source volume it followed.
+                    if (p.Source != null) l.LastSrcVol = p.Source.Volume;
                 }
                 Add("good", $"{name}: {(res.Gone ? "closed" : "partly closed")} {res.Symbol}{(res.Volume > 0 ? " (" + Fmt.Num(res.Volume) + " lots)" : "")}" + info);
                 break;
             case "modify":
+                // A levels update records the source levels it carried, now confirmed on the receiver.
+                if (p.Source != null && links.TryGetValue(key, out var ls)) { ls.LastSl = p.Source.Sl; ls.LastTp = p.Source.Tp; }
                 // The 3 s hold lets a fresh snapshot show the new levels before the missing-stop
                 // check looks again.
                 if (links.TryGetValue(key, out var lm)) { lm.BusyUntil = Now() + 3; if (res.Gone) links.Remove(key); }

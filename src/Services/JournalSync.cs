@@ -202,6 +202,9 @@ public sealed class JournalSync
         // "from" moves up to the latest close time; only ids closed at that time are remembered,
         // so the next request skips them.
         if (acc.Sent.Count > 0) acc.From = Math.Max(acc.From, acc.Sent.Values.Max());
+        // A batch of cash entries alone moves it up to the latest of their times, so the same
+        // entries are not fetched and queued again.
+        if (trades.Count == 0 && cash.Count > 0) acc.From = Math.Max(acc.From, cash.Max(c => (double)c!["time"]!));
         // Example: From is 100 and trades close at 100 and 150. From becomes 150, position 100 is
         // dropped, and only 150 is kept to be skipped next time.
         foreach (var posId in acc.Sent.Where(kv => kv.Value < acc.From).Select(kv => kv.Key).ToList())

@@ -115,6 +115,8 @@ public sealed class ReaderService : IDisposable
             psi.ArgumentList.Add(path);
         }
 
+        // The previous run's Process object is released before the new one replaces it.
+        proc?.Dispose();
         proc = Process.Start(psi) ?? throw new InvalidOperationException("could not start");
         ChildProcessTracker.Add(proc);
         // stderr is read in the background and its text discarded, so the reader never stalls on a

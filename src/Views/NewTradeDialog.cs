@@ -256,7 +256,8 @@ public sealed class NewTradeDialog : Window
         panel.Children.Add(Ui.Buttons(cancel, place));
         Content = panel;
         timer.Tick += (_, _) => ExpireReplies();
-        Closed += (_, _) => timer.Stop();
+        // The preview round's timer stops too, so it can't run Review on a closed dialog.
+        Closed += (_, _) => { timer.Stop(); previewTimer?.Stop(); };
         // Fills the symbol list now, or asks for the reference's catalogue and shows the loading
         // note.
         FillSymbols(true);
@@ -707,13 +708,13 @@ public sealed class NewTradeDialog : Window
     /// <summary>
     /// Runs on the UI thread and awaits each form in turn, so the forms open strictly one after
     /// another in queue order. The button to press is the preview's pending label, otherwise Buy or
-    /// Sell for the chosen side.
+    /// Sell for the reviewed order's side.
     /// </summary>
     private async void RunForms()
     {
         if (formsRunning) return;
         formsRunning = true;
-        var buy = side() == "BUY";
+        var buy = job!.Buy;
         while (forms.Count > 0)
         {
             var (a, t, x, why) = forms.Dequeue();

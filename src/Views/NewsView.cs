@@ -259,8 +259,8 @@ public sealed class NewsView
             problem = events.Count > 0 ? "Couldn't update, showing the saved calendar" : "Couldn't load the calendar, check your internet connection";
         }
         // Cleared before Show, so the status text and colour are recomputed from problem and
-        // updatedAt.
-        loading = false;
+        // updatedAt, and in finally, so a failure the catch doesn't take can't stop later loads.
+        finally { loading = false; }
         Show();
     }
 

@@ -61,10 +61,13 @@ public sealed class SymbolGroupsDialog : Window {
     panel.Children.Add(error);
     panel.Children.Add(Ui.Buttons(Ui.Button("Cancel", false, (_, _) => DialogResult = false),
       Ui.Button("Save", true, (_, _) => {
-        // The dialog closes only on a valid list; otherwise it stays open and shows the first
-        // failure.
+        // The dialog closes only on a valid list that was saved; otherwise it stays open and shows
+        // the first failure.
         var groups = Validate();
-        if (groups != null) { SymbolGroups.Replace(groups); DialogResult = true; }
+        if (groups != null) {
+          if (SymbolGroups.Replace(groups)) DialogResult = true;
+          else error.Text = "The groups couldn't be saved: they apply until Trade Manager closes.";
+        }
         else error.Text = failure;
       })));
     Content = panel;

@@ -168,9 +168,11 @@ internal sealed class SymbolSearch
             && box.SelectionLength == box.Text.Length;
         // Example with all = [EURUSD, USDEUR, GBPUSD] and q = "eur": EURUSD comes first as a
         // prefix match, then USDEUR as a contains match, and GBPUSD is dropped. In every case at
-        // most MaxShown rows are kept.
+        // most MaxShown rows are kept; an exact name past the first MaxShown ends the rows, so it
+        // stays listed.
+        var at = mid ? all.FindIndex(n => string.Equals(n, q, StringComparison.OrdinalIgnoreCase)) : 0;
         shown = q == "" || mid
-            ? all.Take(MaxShown).ToList()
+            ? all.Skip(Math.Max(0, at - MaxShown + 1)).Take(MaxShown).ToList()
             : all.Where(n => n.StartsWith(q, StringComparison.OrdinalIgnoreCase))
                 .Concat(all.Where(n => !n.StartsWith(q, StringComparison.OrdinalIgnoreCase)
                     && n.Contains(q, StringComparison.OrdinalIgnoreCase)))

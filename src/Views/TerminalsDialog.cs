@@ -55,7 +55,9 @@ public sealed class TerminalsDialog : Window
         var ignored = entries.Count(e => e.Ignored);
         // Example: three entries, one running and one ignored, gives "3 terminals · 1 running now
         // · 1 ignored (not started)". A single entry drops the plural "s", and the ignored part
-        // appears only when at least one entry is ignored.
+        // appears only when at least one entry is ignored. The count line is in the plain colour,
+        // whatever warning the note showed before.
+        note.Foreground = Palette.Muted;
         note.Text = entries.Count > 0
             ? $"{entries.Count} terminal{(entries.Count == 1 ? "" : "s")}  ·  {running} running now" + (ignored > 0 ? $"  ·  {ignored} ignored (not started)" : "")
             : "";

@@ -25,6 +25,8 @@ public class CopierTests
         public readonly List<Dictionary<string, object?>> Sent = [];
         public readonly CopyRule Rule = new() { Source = "S|1", Receiver = "R|2", SourceName = "Src", ReceiverName = "Recv" };
         public CopierEngine Engine;
+        /// <summary>False: the reader can't be reached, so nothing is queued.</summary>
+        public bool Reachable = true;
 
         public Rig(Action<CopyRule>? edit = null)
         {
@@ -34,7 +36,7 @@ public class CopierTests
             Engine = Start();
         }
 
-        public CopierEngine Start() => new(Store, c => { Sent.Add((Dictionary<string, object?>)c); return true; },
+        public CopierEngine Start() => new(Store, c => { if (Reachable) Sent.Add((Dictionary<string, object?>)c); return Reachable; },
             key => Snaps.Values.FirstOrDefault(s => s.Key == key && s.Login != null), s => s.Path);
 
         public void Feed(Snapshot s) { Snaps[s.Path] = s; Engine.OnSnapshot(s); }
@@ -265,6 +267,25 @@ public class CopierTests
 
         Assert.Equal(2, rig.Sent.Count);
         Assert.Equal(1, rig.Engine.OpenCopies(rig.Rule.Id));
+    }
+
+    [Fact]
+    public void A_partial_close_or_stop_move_that_couldnt_be_queued_is_sent_again()
+    {
+        var rig = Linked(recvVolume: 0.5);
+        rig.Reachable = false;
+        rig.Feed(Src(T(100, sl: 1.095, volume: 0.4)));
+        rig.Reachable = true;
+        rig.Feed(Src(T(100, sl: 1.095, volume: 0.4)));
+        Assert.Equal(new object?[] { "close", 0.3 }, new[] { rig.Last["cmd"], rig.Last["volume"] });
+        rig.Reply(volume: 0.3);
+
+        rig.Reachable = false;
+        rig.Feed(Recv(Copy(500, 100, volume: 0.2)));
+        rig.Reachable = true;
+        rig.Feed(Recv(Copy(500, 100, volume: 0.2)));
+        Assert.Equal(new object?[] { "modify", 1.095 }, new[] { rig.Last["cmd"], Sl(rig.Last) });
+        Assert.Equal(3, rig.Sent.Count);
     }
 
     [Fact]

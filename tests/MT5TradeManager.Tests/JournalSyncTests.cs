@@ -64,10 +64,16 @@ public class JournalSyncTests
         Assert.Contains("\"position_id\":11", upload.Body);
         Assert.DoesNotContain("account_id", upload.Body);
 
+        // cash entries alone move the cutoff on, so the next page doesn't ask for them again
+        journal.OnResult(s.Path, Line($$$"""
+            {"path":"{{{Terminal}}}","result":{"id":"{{{sent[1]["id"]}}}","cmd":"history","ok":true,"more":true,"trades":[],"cash":[{"time":1700,"amount":500}]}}
+            """).Result!);
+        Assert.Equal(1700.0, (double)sent[2]["from"]!);
+
         // a restart resumes from the saved cutoff without linking again
         var again = new List<Dictionary<string, object?>>();
         new JournalSync(new Session(server.Config, "tok", new()), c => { again.Add((Dictionary<string, object?>)c); return true; }).OnSnapshot(s);
-        Assert.Equal(1500.0, (double)Assert.Single(again)["from"]!);
+        Assert.Equal(1700.0, (double)Assert.Single(again)["from"]!);
         Assert.Single(server.Requests, r => r.Path == LinkPath);
     }
 
