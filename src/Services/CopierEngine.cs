@@ -589,11 +589,16 @@ public sealed class CopierEngine
                 Add("good", $"{name}: {(res.Gone ? "closed" : "partly closed")} {res.Symbol}{(res.Volume > 0 ? " (" + Fmt.Num(res.Volume) + " lots)" : "")}" + info);
                 break;
             case "modify":
-                // A levels update records the source levels it carried, now confirmed on the receiver.
-                if (p.Source != null && links.TryGetValue(key, out var ls)) { ls.LastSl = p.Source.Sl; ls.LastTp = p.Source.Tp; }
                 // The 3 s hold lets a fresh snapshot show the new levels before the missing-stop
                 // check looks again.
-                if (links.TryGetValue(key, out var lm)) { lm.BusyUntil = Now() + 3; if (res.Gone) links.Remove(key); }
+                if (links.TryGetValue(key, out var lm))
+                {
+                    lm.BusyUntil = Now() + 3;
+                    // A levels update records the source levels it carried, now confirmed on the
+                    // receiver.
+                    if (p.Source != null) { lm.LastSl = p.Source.Sl; lm.LastTp = p.Source.Tp; }
+                    if (res.Gone) links.Remove(key);
+                }
                 Add("info", $"{name}: updated SL/TP on {res.Symbol}" + info);
                 break;
         }
