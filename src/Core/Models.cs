@@ -658,6 +658,6 @@ namespace MT5TradeManager.Core
 
         /// <summary>Green below 70%, amber below 90%, red from there on.</summary>
         public static System.Windows.Media.SolidColorBrush Usage(double frac) =>
-            frac < 0.7 ? Green : frac < 0.9 ? Amber : Red;
+            frac < Rules.WarnAt ? Green : frac < Rules.DangerAt ? Amber : Red;
     }
 }
