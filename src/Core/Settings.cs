@@ -366,12 +366,12 @@ public sealed class Settings
     {
         // Falls back to 4.0 (and max to 8.0) when the key is absent. The constructor makes sure
         // "defaults" is an object.
-        get => (double?)data["defaults"]!["daily_pct"] ?? 4.0;
+        get => (double?)data["defaults"]!["daily_pct"] ?? Rules.DefaultDailyPct;
         set { data["defaults"]!["daily_pct"] = value; Save(); }
     }
     public double DefaultMaxPct
     {
-        get => (double?)data["defaults"]!["max_pct"] ?? 8.0;
+        get => (double?)data["defaults"]!["max_pct"] ?? Rules.DefaultMaxPct;
         set { data["defaults"]!["max_pct"] = value; Save(); }
     }
 
