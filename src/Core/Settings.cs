@@ -419,9 +419,9 @@ public sealed class Settings
         // FirmPresets.For(s.Company).
         var a = Account(s.Key);
         var zoneCustom = a.ResetZone is not null ||
-                         (a.ResetHour is not null && ((int?)a.ResetHour ?? 0) > 0); // reset per-akun
+                         (a.ResetHour is not null && (a.ResetHour ?? 0) > 0); // reset per-akun
         var reset = !zoneCustom ? FirmPresets.For(s.Company)
-                                : new ResetTime((int?)a.ResetHour ?? 0, a.ResetZone ?? "server", "Custom");
+                                : new ResetTime(a.ResetHour ?? 0, a.ResetZone ?? "server", "Custom");
         // Unset fields fall back to the defaults, or to "size" and "static" for the basis and the
         // type.
         return new EffectiveLimits(
