@@ -84,12 +84,12 @@ namespace MT5TradeManager.Core
 
             // The snapshot's own timestamp if sent, else the local clock, as fractional Unix
             // seconds.
-            var e = s.Time ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+            var now = s.Time ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
             // Broker clock minus real UTC. It is added back at the end so the result is on the
             // same clock as ServerNow and the deal times.
-            var offset = s.ServerNow - e;
+            var offset = s.ServerNow - now;
             var tz = TimeZoneInfo.FindSystemTimeZoneById(reset.Zone);
-            var local = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds((long)(e * 1000)), tz);
+            var local = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds((long)(now * 1000)), tz);
             var mid = local.Date.AddHours(reset.Hour);
             // Before today's reset hour, the trading day began at yesterday's reset.
             if (local.DateTime < mid) mid = mid.AddDays(-1);
@@ -116,10 +116,10 @@ namespace MT5TradeManager.Core
 
             // Balance minus the net profit of every deal since the day began, which is the balance
             // the day opened with. Balance 98000 with −1500 and +500 closed today gives 99000.
-            var lost = s.Balance - s.RecentDeals.Where(d => d[0] >= dayStart).Sum(d => d[1]);
+            var opening = s.Balance - s.RecentDeals.Where(d => d[0] >= dayStart).Sum(d => d[1]);
             // With DailyPct 5, a "size" basis of 100000 gives 5000. Any other basis uses the day's
             // opening balance, so 99000 gives 4950.
-            var daily = (a.DailyPct / 100) * (a.DailyBasis == "size" ? size : lost);
+            var daily = (a.DailyPct / 100) * (a.DailyBasis == "size" ? size : opening);
             var max = (a.MaxPct / 100) * size;
             // Trailing mode: with size 100000 and max 10000, a peak of 104000 gives 104000, but a
             // peak of 115000 is capped at 110000. A missing peak or one below size gives size.
@@ -147,13 +147,13 @@ namespace MT5TradeManager.Core
                 Reset = a.Reset,
                 ResetWat = WatTime(s, dayStart),
                 DailyAmt = daily,
-                DailyUsed = Math.Max(0, lost - s.Equity),
+                DailyUsed = Math.Max(0, opening - s.Equity),
                 MaxAmt = max,
                 MaxUsed = Math.Max(0, high - s.Equity),
                 Risk = sl,
                 RiskPerTrade = a.RiskUsd ?? (FirmPresets.IsPropFirm(s.Company) ? 0.008 * size : (double?)null),
                 NoSl = noStop,
-                SlBreachDaily = remaining is { } r1 && lost - r1 > daily,
+                SlBreachDaily = remaining is { } r1 && opening - r1 > daily,
                 SlBreachMax = remaining is { } r2 && high - r2 > max,
                 Ignored = ignored,
             };
@@ -167,10 +167,10 @@ namespace MT5TradeManager.Core
         {
             try
             {
-                var service = s.Time ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+                var now = s.Time ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
                 // Subtracting the broker-minus-UTC offset turns the server-clock day start back
                 // into real Unix seconds.
-                var wat = dayStart - (s.ServerNow - service);
+                var wat = dayStart - (s.ServerNow - now);
                 var tz = TimeZoneInfo.FindSystemTimeZoneById("Africa/Lagos");     // No DST, so the label never changes
                 // Rounded to the nearest minute first, so a few seconds of clock drift can't show
                 // as 21:59 instead of 22:00.
