@@ -89,9 +89,9 @@ public sealed class CopyRule
             // The main mode always comes first, and the asset-rule count is added only when there
             // are overrides. For example, a multiplier rule with two asset rules gives the
             // multiplier text, then "2 asset rules".
-            var models = new[] { Sizing(LotMode, LotValue) }
+            var parts = new[] { Sizing(LotMode, LotValue) }
                 .Concat(AssetRules.Count > 0 ? new[] { $"{AssetRules.Count} asset rule{(AssetRules.Count == 1 ? "" : "s")}" } : Array.Empty<string>());
-            return string.Join("  ·  ", models);
+            return string.Join("  ·  ", parts);
         }
     }
 
