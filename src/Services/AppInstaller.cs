@@ -312,11 +312,11 @@ public static class AppInstaller
             var old = charts[file];
             // Whole lines such as "symbol=EURUSD" are carried over; an empty result selects the
             // fallback below.
-            var symbol2 = old.FirstOrDefault(l => l.StartsWith("symbol=", StringComparison.Ordinal)) ?? "";
+            var oldSymbol = old.FirstOrDefault(l => l.StartsWith("symbol=", StringComparison.Ordinal)) ?? "";
             var periodType = old.FirstOrDefault(l => l.StartsWith("period_type=", StringComparison.Ordinal)) ?? "";
             var periodSize = old.FirstOrDefault(l => l.StartsWith("period_size=", StringComparison.Ordinal)) ?? "";
             WriteChart(file, app, look,
-                symbol2.Length > 0 ? symbol2 : "symbol=" + symbol,
+                oldSymbol.Length > 0 ? oldSymbol : "symbol=" + symbol,
                 periodType.Length > 0 ? periodType : "period_type=1",
                 periodSize.Length > 0 ? periodSize : "period_size=1");
         }
