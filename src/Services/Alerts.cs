@@ -60,20 +60,20 @@ public sealed class Alerts(Settings settings, System.Windows.Window owner)
         if (s.Error != null) { Disconnected(path, s, s.Error); return; }
         // A good snapshot re-arms the not-updating alert for this path.
         down.Remove(path);
-        var root = s.DisplayName;
+        var name = s.DisplayName;
 
         foreach (var e in s.Events)
             switch (e.Reason)
             {
                 case "tp":
-                    Push("good", "Take profit hit · " + root, $"{e.Symbol} closed at TP: {Fmt.Money(e.ProfitUsd, true)}");
+                    Push("good", "Take profit hit · " + name, $"{e.Symbol} closed at TP: {Fmt.Money(e.ProfitUsd, true)}");
                     break;
                 case "sl":
-                    Push("danger", "Stop loss hit · " + root, $"{e.Symbol} closed at SL: {Fmt.Money(e.ProfitUsd, true)}");
+                    Push("danger", "Stop loss hit · " + name, $"{e.Symbol} closed at SL: {Fmt.Money(e.ProfitUsd, true)}");
                     break;
                 // Any reason other than "tp" or "sl" is reported as a stop out.
                 default:
-                    Push("danger", "Stop out · " + root, $"{e.Symbol} closed by the broker: {Fmt.Money(e.ProfitUsd, true)}");
+                    Push("danger", "Stop out · " + name, $"{e.Symbol} closed by the broker: {Fmt.Money(e.ProfitUsd, true)}");
                     break;
             }
 
@@ -90,7 +90,7 @@ public sealed class Alerts(Settings settings, System.Windows.Window owner)
             if (g.SlUsd is null && g.Sl == 0)
             {
                 if (noSl.Add(key))
-                    Push("warn", "No stop loss · " + root, $"{g.Symbol} {g.Side} {Fmt.Num(g.Volume)} lots has no stop loss");
+                    Push("warn", "No stop loss · " + name, $"{g.Symbol} {g.Side} {Fmt.Num(g.Volume)} lots has no stop loss");
             }
             else noSl.Remove(key);
         }
