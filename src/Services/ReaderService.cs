@@ -161,10 +161,9 @@ public sealed class ReaderService : IDisposable
         }
         using var ms = new MemoryStream();
         src.CopyTo(ms);
-        var hashRaw = SHA256.HashData(ms.ToArray());
         // The file name carries the first 12 hex digits of the SHA-256 of the embedded bytes, so a
         // changed exe is extracted under a new name and an unchanged one reuses its copy.
-        var hash = Convert.ToHexString(hashRaw)[..12];
+        var hash = Convert.ToHexString(SHA256.HashData(ms.ToArray()))[..12];
         var dir = Path.Combine(AppPaths.Local, "reader");
         var path = Path.Combine(dir, $"MT5Reader-{hash}.exe");
         if (!File.Exists(path))
