@@ -179,24 +179,23 @@ public partial class MainWindow
     /// </summary>
     void ShowTab(string name)
     {
-        bool copier = name == "copier";
-        copierTab = copier;
+        copierTab = name == "copier";
         appsTab = name == "apps";
         newsTab = name == "news";
         ManagerView.Visibility = name == "manager" ? Visibility.Visible : Visibility.Collapsed;
-        CopierView.Visibility = copier ? Visibility.Visible : Visibility.Collapsed;
+        CopierView.Visibility = copierTab ? Visibility.Visible : Visibility.Collapsed;
         AppsHost.Visibility = appsTab ? Visibility.Visible : Visibility.Collapsed;
         NewsHost.Visibility = newsTab ? Visibility.Visible : Visibility.Collapsed;
         // Pairs each tab's border and label with whether it is the active one, so a single loop
         // styles all four tabs.
-        var actions = new[] { (TabManager, TabManagerText, name == "manager"), (TabCopier, TabCopierText, copier),
+        var tabs = new[] { (TabManager, TabManagerText, name == "manager"), (TabCopier, TabCopierText, copierTab),
                               (TabApps, TabAppsText, appsTab), (TabNews, TabNewsText, newsTab) };
-        foreach (var (tab, label, on) in actions)
+        foreach (var (tab, label, on) in tabs)
         {
             tab.BorderBrush = on ? Palette.Accent : Brushes.Transparent;
             label.Foreground = on ? Palette.Fg : Palette.Muted;
         }
-        if (copier || appsTab || newsTab)
+        if (copierTab || appsTab || newsTab)
         {
             // Built-for-the-page layouts — roomier than the manager grid — and a normal resizable window so
             // the maximised shape of those pages works too. Only adjust when the window is in its normal state:
@@ -216,7 +215,7 @@ public partial class MainWindow
             }
             // The copier page draws its rules. The apps and news pages both call
             // apps.OnAccountsChanged.
-            if (copier) RenderCopier(); else apps.OnAccountsChanged();
+            if (copierTab) RenderCopier(); else apps.OnAccountsChanged();
         }
         else sizedFor = null;     // re-fit / re-center with the manager's fixed size on the way back
         UpdateNewsBanner();
