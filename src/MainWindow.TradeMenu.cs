@@ -69,12 +69,12 @@ public partial class MainWindow : Window
         var first = targets[0];
         // Account path, asset and side of the first target are kept so the callback below can
         // rebuild the target list for the same group.
-        string cAccount = first.Account.Path, asset = TradeGroup.AssetOf(first.Trades[0].Symbol, first.Account.Company);
+        string accountPath = first.Account.Path, asset = TradeGroup.AssetOf(first.Trades[0].Symbol, first.Account.Company);
         string side = first.Trades[0].Side;
         var dlg = new TpDialog(this, targets, isSl,
             // Re-checked at the moment of typing, so a position that left the book while the
             // dialog is open is not written to from a stale list.
-            () => TargetsFor(cAccount, asset, side));
+            () => TargetsFor(accountPath, asset, side));
         if (dlg.ShowDialog() != true) return;
 
         int sent = 0;
@@ -84,17 +84,17 @@ public partial class MainWindow : Window
         {
             // The "tp-" prefix is what OnTpResult filters on. The twelve hex characters keep ids
             // apart.
-            var duid = "tp-" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            var id = "tp-" + Guid.NewGuid().ToString("N").Substring(0, 12);
             var msg = new Dictionary<string, object?>
             {
-                ["cmd"] = "modify", ["id"] = duid, ["path"] = acc.Path, ["ticket"] = trade.Ticket,
+                ["cmd"] = "modify", ["id"] = id, ["path"] = acc.Path, ["ticket"] = trade.Ticket,
                 [isSl ? "sl" : "tp"] = value is double d ? new Dictionary<string, object?> { ["price"] = d, ["dist"] = d - trade.PriceOpen, ["mode"] = "price" } : null,
             };
             // Only commands that Send accepted are tracked and counted, so tpPending matches the
             // answers expected.
             if (reader.Send(msg))
             {
-                tpInflight[duid] = $"{trade.Side} {trade.Symbol} #{trade.Ticket} on {acc.DisplayName}";
+                tpInflight[id] = $"{trade.Side} {trade.Symbol} #{trade.Ticket} on {acc.DisplayName}";
                 sent++;
             }
         }
