@@ -230,12 +230,12 @@ public partial class MainWindow : Window
         var slTickets = settings.SlAtTickets(s.Key);
         if (beTickets.Count == 0 && trTickets.Count == 0 && slTickets.Count == 0) return;
         // If a ticket appears twice, its first trade is used.
-        var now = s.Trades.GroupBy(t => t.Ticket).ToDictionary(g => g.Key, g => g.First());
-        double n = NowSec();
+        var byTicket = s.Trades.GroupBy(t => t.Ticket).ToDictionary(g => g.Key, g => g.First());
+        double now = NowSec();
         foreach (long tk in beTickets)
         {
             // A rule whose ticket is missing from the snapshot is deleted.
-            if (!now.TryGetValue(tk, out var t)) { settings.SetBeAt(s.Key, tk, null); continue; }
+            if (!byTicket.TryGetValue(tk, out var t)) { settings.SetBeAt(s.Key, tk, null); continue; }
             bool buy = t.Side == "BUY";
             double target = settings.BeAt(s.Key, tk) ?? 0;
             // Already protected: the stop is at or past the entry.
@@ -244,11 +244,11 @@ public partial class MainWindow : Window
             // Example: a SELL opened at 1.2000 with target 1.1950 fires at price 1.1949 and moves
             // the stop to 1.2000.
             if (buy ? t.PriceCurrent >= target : t.PriceCurrent <= target)
-                MoveStop(s, t, t.PriceOpen, "be", "reached " + Fmt.Price(target), n);
+                MoveStop(s, t, t.PriceOpen, "be", "reached " + Fmt.Price(target), now);
         }
         foreach (long tk in slTickets)
         {
-            if (!now.TryGetValue(tk, out var t)) { settings.SetSlAt(s.Key, tk, null); continue; }
+            if (!byTicket.TryGetValue(tk, out var t)) { settings.SetSlAt(s.Key, tk, null); continue; }
             // Leaves rules that don't match the three-part shape unchanged.
             if (settings.SlAt(s.Key, tk) is not (double trig, double sl, bool below)) continue;
             // With below true the rule fires once the price is at or above trig; with below false,
@@ -256,11 +256,11 @@ public partial class MainWindow : Window
             if (t.PriceCurrent <= 0 || (below ? t.PriceCurrent < trig : t.PriceCurrent > trig)) continue;
             // The stop is at the rule already: nothing left to do.
             if (Math.Abs(t.Sl - sl) < 1e-9) { settings.SetSlAt(s.Key, tk, null); continue; }
-            MoveStop(s, t, sl, "slat", "reached " + Fmt.Price(trig), n);
+            MoveStop(s, t, sl, "slat", "reached " + Fmt.Price(trig), now);
         }
         foreach (long tk in trTickets)
         {
-            if (!now.TryGetValue(tk, out var t)) { settings.SetTrail(s.Key, tk, null); continue; }
+            if (!byTicket.TryGetValue(tk, out var t)) { settings.SetTrail(s.Key, tk, null); continue; }
             if (settings.Trail(s.Key, tk) is not (double gap, double start)) continue;
             if (t.PriceCurrent <= 0) continue;
             bool buy = t.Side == "BUY";
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
             // 1.1025 moves (0.0005 ≥ 0.0003), one at 1.1028 does not. A negative moveBy never
             // lowers the stop.
             if (moveBy < gap * 0.1) continue;   // hasn't moved far enough yet
-            MoveStop(s, t, desired, "trail", "trailing", n);
+            MoveStop(s, t, desired, "trail", "trailing", now);
         }
     }
 
