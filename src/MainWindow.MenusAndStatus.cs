@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         foreach (var item in items)
         {
             // Checked before anything else, because every later step reads the item's members.
-            if (item == null!)
+            if (item == null)
             {
                 stack.Children.Add(new System.Windows.Shapes.Rectangle { Height = 1, Fill = (Brush)Application.Current.FindResource("Divider")!,
                     Margin = new Thickness(0, 4, 0, 4) });

@@ -304,7 +304,7 @@ public partial class MainWindow : Window
             // name.
             for (int i = 0; i < stopped.Count; i++)
             {
-                StartTerminalsButton!.Text = $"▶  Starting {i + 1} of {stopped.Count}…";
+                StartTerminalsButton.Text = $"▶  Starting {i + 1} of {stopped.Count}…";
                 OptionsProgress($"starting {i + 1} of {stopped.Count}…");
                 string? failure = TerminalLauncher.Start(stopped[i]);
                 if (failure != null) failed.Add($"{TerminalLauncher.Name(stopped[i])}: {failure}");
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
             + "Open them again with ▶ Start terminals.", "Close all", danger: true)) return;
 
         closingTerminals = true;
-        CloseTerminalsButton!.Text = "■  Closing…";
+        CloseTerminalsButton.Text = "■  Closing…";
         OptionsProgress($"closing {running.Count} terminal{(running.Count == 1 ? "" : "s")}…");
         var still = new List<string>();
         try

@@ -103,12 +103,12 @@ public partial class MainWindow : Window
         tpPending = sent;
         tpFailed = 0;
         tpWhat = isSl ? "Stop loss" : "Take profit";
-        JournalStatus.Text = sent > 0 ? $"Setting the {tpWhat!.ToLowerInvariant()} on {sent} position{(sent == 1 ? "" : "s")}…"
-            : $"Couldn't reach the reader: no {tpWhat!.ToLowerInvariant()} was changed";
+        JournalStatus.Text = sent > 0 ? $"Setting the {tpWhat.ToLowerInvariant()} on {sent} position{(sent == 1 ? "" : "s")}…"
+            : $"Couldn't reach the reader: no {tpWhat.ToLowerInvariant()} was changed";
         if (dlg.Skipped.Count > 0)
             // The EA blocked the write on these accounts. Say so, and say how to fix it.
             alerts.Push("warn", tpWhat + " skipped", $"EA trading is off on {string.Join(", ", dlg.Skipped.Select(a => a.DisplayName))}, " +
-                $"so the {tpWhat!.ToLowerInvariant()} wasn't changed there. Set it in MT5 or turn Algo Trading on (Ctrl+E).");
+                $"so the {tpWhat.ToLowerInvariant()} wasn't changed there. Set it in MT5 or turn Algo Trading on (Ctrl+E).");
     }
 
     // Handles the reader's answers to the TP/SL changes sent by TpFrom.
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
             alerts.Push("danger", tpWhat + " not set", $"{label}: {res.Message ?? "MT5 refused"}");
         }
         else if (!string.IsNullOrEmpty(res.Message) && res.Message != "No change needed")
-            alerts.Push("warn", tpWhat!, $"{label}: {res.Message}");
+            alerts.Push("warn", tpWhat, $"{label}: {res.Message}");
         // When the last answer of the batch arrives, the status is summed up. For example, 3 sent
         // with 1 refused gives "Take profit: 1 position failed (see alerts)".
         if (--tpPending <= 0)
