@@ -146,9 +146,8 @@ public partial class MainWindow : Window
     /// </summary>
     void AssetAction(object sender, AssetActions.Kind kind)
     {
-        var fe = sender as FrameworkElement;
         // Only elements bound to a `TradeHeader` with a non-null `Asset` trigger an action.
-        if (fe?.DataContext is not TradeHeader { Asset: { } asset }) return;
+        if ((sender as FrameworkElement)?.DataContext is not TradeHeader { Asset: { } asset }) return;
 
         // One asset action runs at a time, so the answers from two plans never mix.
         if (assetActions.Busy)
