@@ -55,15 +55,15 @@ public sealed class RowVM : Observable
     /// <param name="columns">the asset and group index shown on each of the row's tiles.</param>
     /// <param name="beAtOf">ticket → where this account's terminal last moved its stop to.
     /// null = not seen yet.</param>
-    /// <param name="trailOf">ticket → (start, tsl points) for a trade the trail is on: where the
-    /// stop starts and how far price must move before it keeps pace. null = trail off.</param>
+    /// <param name="trailOf">ticket → (dist, start) for a trade the trail is on: how far behind the
+    /// price the stop stays and how far price must move before it keeps pace. null = trail off.</param>
     /// <param name="hiddenOf">ticket → whether that trade is off this row.</param>
     /// <param name="warnOf">asset → the warnings for its tile, text and colour. null = none.</param>
     public void Show(Snapshot s, bool stale, LimitState lim,
         System.Collections.Generic.IReadOnlyList<(string Asset, int Index)> columns, string? chosenKind = null,
-        Func<long, double?>? beAtOf = null, Func<long, (double Start, double TslPoints)?>? trailOf = null, string basket = "",
+        Func<long, double?>? beAtOf = null, Func<long, (double Dist, double Start)?>? trailOf = null, string basket = "",
         Func<long, bool>? hiddenOf = null, Func<string, System.Collections.Generic.List<(string, string)>?>? warnOf = null,
-        Func<long, (double PriceOpen, double StartPoints, bool Proven)?>? slAtOf = null)
+        Func<long, (double Trigger, double Sl, bool Up)?>? slAtOf = null)
     {
         Snapshot = s;
         Account.Show(s, stale, lim, AccountKinds.Of(s, chosenKind),

@@ -240,10 +240,10 @@ public sealed class TradeCellVM : Observable
     /// <param name="connected">True when the terminal answered without an error —
     /// an empty column is then shown as "Empty".</param>
     public void Show(TradeGroup? g, bool connected, System.Func<long, double?>? beAtOf = null,
-        System.Func<long, (double Start, double TslPoints)?>? trailOf = null,
-        System.Func<long, (double PriceOpen, double StartPoints, bool Proven)?>? slAtOf = null)
+        System.Func<long, (double Dist, double Start)?>? trailOf = null,
+        System.Func<long, (double Trigger, double Sl, bool Up)?>? slAtOf = null)
     {
-        (double PriceOpen, double StartPoints, bool Proven)? slApplied =
+        (double Trigger, double Sl, bool Up)? slApplied =
             g == null || slAtOf == null ? null
                 : g.Tickets.Select(slAtOf).FirstOrDefault(x => x != null);
 
@@ -251,7 +251,7 @@ public sealed class TradeCellVM : Observable
         // skipped. With no group or no lookup the text is "". This runs before the null-group
         // check, so an empty column also clears SlAt.
         SlAt = slApplied == null ? ""
-            : $"at {Fmt.Price(slApplied.Value.PriceOpen)} → SL {Fmt.Price(slApplied.Value.StartPoints)}";
+            : $"at {Fmt.Price(slApplied.Value.Trigger)} → SL {Fmt.Price(slApplied.Value.Sl)}";
 
         Visible = g != null;
         // Empty is true only for a missing group on a connected terminal. When the terminal
@@ -268,16 +268,16 @@ public sealed class TradeCellVM : Observable
 
         Asset = g.Asset;
         Tickets = g.Tickets;
-        (double Start, double TslPoints)? applied =
+        (double Dist, double Start)? applied =
             trailOf == null ? null : g.Tickets.Select(trailOf).FirstOrDefault(x => x != null);
 
-        // Only the start price is shown unless TslPoints exceeds Start. For example, Start 20 with
-        // TslPoints 50 gives the start, " after +" and the points; Start 50 with TslPoints 20
-        // gives the start alone. As with SlAt, the first ticket with a value wins.
+        // Only the distance is shown unless Start exceeds Dist. For example, Dist 20 with
+        // Start 50 gives the distance, " after +" and the start; Dist 50 with Start 20
+        // gives the distance alone. As with SlAt, the first ticket with a value wins.
         Trail = applied == null ? ""
-            : applied.Value.TslPoints > applied.Value.Start
-                ? Fmt.Price(applied.Value.Start) + " after +" + Fmt.Price(applied.Value.TslPoints)
-                : Fmt.Price(applied.Value.Start);
+            : applied.Value.Start > applied.Value.Dist
+                ? Fmt.Price(applied.Value.Dist) + " after +" + Fmt.Price(applied.Value.Start)
+                : Fmt.Price(applied.Value.Dist);
 
         // OfType drops tickets with no BE price, and Distinct then sorting collapses duplicates. A
         // hedged group moved to one price shows that price; moves to two or more prices show
