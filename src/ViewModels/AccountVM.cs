@@ -172,7 +172,7 @@ public sealed class AccountVM : Observable
         ShowKind(s.Login is null ? null : accountKind, kindChosen);
         Company = s.Company ?? "MT5 terminal";
         // This is empty when there is no limit state or it carries no per-trade risk.
-        RiskPerTrade = (lim?.RiskPerTrade is double lrr) ? Fmt.Money(lrr) : "";
+        RiskPerTrade = (lim?.RiskPerTrade is double perTrade) ? Fmt.Money(perTrade) : "";
 
         if (s.Error is not null)   // connected to nothing, or connected to the wrong account
         {
@@ -187,8 +187,8 @@ public sealed class AccountVM : Observable
         }
         // Example: Currency "EUR" with a known USD rate gives "  ·  EUR→USD"; without one it gives
         // "  ·  EUR (no USD rate)"; USD gives no suffix.
-        var srv = s.Currency == "USD" ? "" : s.UsdKnown ? "  ·  " + s.Currency + "→USD" : "  ·  " + s.Currency + " (no USD rate)";
-        Ident = $"#{s.Login}  ·  {s.Server}{srv}";
+        var currency = s.Currency == "USD" ? "" : s.UsdKnown ? "  ·  " + s.Currency + "→USD" : "  ·  " + s.Currency + " (no USD rate)";
+        Ident = $"#{s.Login}  ·  {s.Server}{currency}";
         IdentBrush = Palette.Muted;
         Balance = Fmt.Money(s.Balance);
         Equity = Fmt.Money(s.Equity);
