@@ -28,7 +28,7 @@ public sealed class TpDialog : Window
     /// </summary>
     public bool IsSl { get; }
 
-    private string Name => IsSl ? "stop loss" : "take profit";
+    private string LevelName => IsSl ? "stop loss" : "take profit";
 
     /// <summary>
     /// Picks the field being edited, so the same code reads Sl for a stop-loss dialog and Tp
@@ -44,7 +44,7 @@ public sealed class TpDialog : Window
     // Says why an account is not being updated - the broker blocking EA trading, or MT5's Algo
     // Trading button being off.
     private string TpNote(Snapshot a) =>
-        !a.ExpertAllowed ? $"⚠ The broker blocks EA trading: skipped, set the {Name} in MT5."
+        !a.ExpertAllowed ? $"⚠ The broker blocks EA trading: skipped, set the {LevelName} in MT5."
         : a.AlgoTrading ? ""
         : "⚠ Algo Trading is off in this MT5: skipped unless you turn it on (Ctrl+E).";
 
@@ -71,7 +71,7 @@ public sealed class TpDialog : Window
             // the price.
             if (x.PriceCurrent <= 0) continue;
             if (above ? p <= x.PriceCurrent : p >= x.PriceCurrent)
-                return $"for the {(buy ? "buy" : "sell")} {x.Symbol} the {Name} must be "
+                return $"for the {(buy ? "buy" : "sell")} {x.Symbol} the {LevelName} must be "
                      + $"{(above ? "above" : "below")} the price now, {Fmt.Price(x.PriceCurrent)}";
         }
         return null;
@@ -137,7 +137,7 @@ public sealed class TpDialog : Window
 
         var root = new StackPanel { Margin = new Thickness(22, 18, 22, 18), Width = 500 };
         root.Children.Add(Ui.Title(title));
-        root.Children.Add(Ui.Sub($"{trade0.Side} {trade0.Symbol}: the {Name} of every {trade0.Side.ToLowerInvariant()} position in this asset, on every ticked " +
+        root.Children.Add(Ui.Sub($"{trade0.Side} {trade0.Symbol}: the {LevelName} of every {trade0.Side.ToLowerInvariant()} position in this asset, on every ticked " +
                                  $"account, is set to this price now. The {(isSl ? "take profit" : "stop loss")} stays as it is."));
 
         var form = new Ui.Form();
@@ -146,7 +146,7 @@ public sealed class TpDialog : Window
         var now = first.Trades.Select(t => t.PriceCurrent).FirstOrDefault(p => p > 0);
         form.Row("Price now", new TextBlock
         {
-            Text = now <= 0 ? "not known yet" : $"{Fmt.Price(now)}   ·   {Name} now {TpNow(first.Trades)}",
+            Text = now <= 0 ? "not known yet" : $"{Fmt.Price(now)}   ·   {LevelName} now {TpNow(first.Trades)}",
             Foreground = Palette.Muted,
             FontSize = 13,
             Margin = new Thickness(0, 4, 0, 4),
@@ -320,7 +320,7 @@ public sealed class TpDialog : Window
 
             // MT5 ignores an EA's request where EA trading is off, so those accounts are not given one
             var toUpdate = selected.Where(t => CanTrade(t.Account)).ToList();
-            if (toUpdate.Count == 0) { error.Text = $"EA trading is off on every ticked account, so nothing can be updated from here. Set the {Name} in MT5."; return null; }
+            if (toUpdate.Count == 0) { error.Text = $"EA trading is off on every ticked account, so nothing can be updated from here. Set the {LevelName} in MT5."; return null; }
             Skipped.Clear();
             Skipped.AddRange(selected.Where(t => !CanTrade(t.Account)).Select(t => t.Account));
             return toUpdate;
@@ -337,7 +337,7 @@ public sealed class TpDialog : Window
             foreach (var t in toUpdate)
                 foreach (var x in t.Trades) Jobs.Add((t.Account, x, null));
             // Reached when the updatable ticked accounts carry no trades at all.
-            if (Jobs.Count == 0) { error.Text = $"Tick the accounts to remove the {Name} from."; return; }
+            if (Jobs.Count == 0) { error.Text = $"Tick the accounts to remove the {LevelName} from."; return; }
             // Setting DialogResult closes a window shown with ShowDialog; Jobs and Skipped stay
             // public for the caller to read.
             DialogResult = true;
@@ -354,7 +354,7 @@ public sealed class TpDialog : Window
             if (toUpdate.Count > 0)
             {
                 // Focus goes back to the box so the price can be typed straight away.
-                if (!Parse(box.Text, out var p)) { error.Text = $"Type the {Name} price."; box.Focus(); return; }
+                if (!Parse(box.Text, out var p)) { error.Text = $"Type the {LevelName} price."; box.Focus(); return; }
 
                 // an account where the price is on the wrong side is named and the whole set refused
                 foreach (var t in toUpdate)
