@@ -717,8 +717,8 @@ public sealed class NewTradeDialog : Window
         var buy = job!.Buy;
         while (forms.Count > 0)
         {
-            var (a, t, x, why) = forms.Dequeue();
-            var press = why != "" ? why : buy ? "Buy" : "Sell";
+            var (a, t, x, pending) = forms.Dequeue();
+            var press = pending != "" ? pending : buy ? "Buy" : "Sell";
             // This local error shadows the dialog's error TextBlock inside the loop.
             var error = await Task.Run(() => OpenForm(a, t));
             // The order form being open is the only success; the user still has to press the button.
