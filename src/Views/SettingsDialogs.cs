@@ -179,21 +179,21 @@ namespace MT5TradeManager.Views
                 Ui.Button("Cancel", false, (_, _) => DialogResult = false),
                 Ui.Button("Save", true, (_, _) =>
                 {
-                    var sizeOk = Parse.Optional(size.Text, out var f);
-                    var riskOk = Parse.Optional(risk.Text, out var fr);
+                    var sizeOk = Parse.Optional(size.Text, out var sizeValue);
+                    var riskOk = Parse.Optional(risk.Text, out var riskValue);
                     // News minutes must be blank or within 0-240 inclusive; 0 passes validation
                     // but is saved as not set.
                     var newsOk = Parse.Optional(newsBox.Text, out var mins) && (mins == null || (mins >= 0 && mins <= 240));
                     // All fields are checked before any is written, so one bad value leaves the
                     // record unchanged; size and risk must be blank or above zero, so "0" is
                     // rejected while blank is accepted.
-                    if (!(sizeOk && riskOk && (f == null || f > 0) && (fr == null || fr > 0) && newsOk))
+                    if (!(sizeOk && riskOk && (sizeValue == null || sizeValue > 0) && (riskValue == null || riskValue > 0) && newsOk))
                     {
                         error.Text = "Check the values: size and risk per trade above 0, news minutes 0-240.";
                         return;
                     }
-                    a.Size = f;
-                    a.RiskUsd = fr;
+                    a.Size = sizeValue;
+                    a.RiskUsd = riskValue;
                     a.Profile = profile.SelectedIndex <= 0 ? null : PropProfiles.All[profile.SelectedIndex - 1].Id;
                     // Fractions are rounded to whole minutes with Math.Round's default
                     // half-to-even rule, so 7.5 becomes 8 and 6.5 becomes 6; zero and blank are
