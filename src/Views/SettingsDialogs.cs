@@ -204,8 +204,7 @@ namespace MT5TradeManager.Views
                 })));
             // The form scrolls instead of growing past the screen, because its height is capped at
             // the work area minus 60 units.
-            var scroll = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = SystemParameters.WorkArea.Height - 60 };
-            Content = scroll;
+            Content = new ScrollViewer { Content = root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = SystemParameters.WorkArea.Height - 60 };
         }
     }
 }

@@ -55,10 +55,9 @@ public sealed class WarningsDialog : Window
                     // A for loop shares one i across all iterations, so the index is copied here;
                     // without the copy every Remove link would use lines.Count.
                     int idx = i;
-                    var snap = acc;
                     // The link calls Rebuild, which clears the list, so this row and its link are
                     // replaced right after the removal.
-                    var del = Ui.Link("Remove", () => { remove(snap, idx); Rebuild(); });
+                    var del = Ui.Link("Remove", () => { remove(acc, idx); Rebuild(); });
                     del.Margin = new Thickness(12, 0, 0, 0);
                     del.VerticalAlignment = VerticalAlignment.Center;
                     // The link is docked right before the text is added, so the text fills the
