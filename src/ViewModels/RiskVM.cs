@@ -164,6 +164,6 @@ public sealed class RiskVM : Observable
         var brush = ignored ? Palette.Dim : Palette.Usage(r);
         bar.Show(r, brush);
         return (r >= 1 ? "BREACHED" : Fmt.Money(used, false) + " / " + Fmt.Money(amt, false) + "  ·  " + Fmt.Pct(r),
-                (!ignored && r >= 0.7) ? brush : Palette.Fg);
+                (!ignored && r >= Rules.WarnAt) ? brush : Palette.Fg);
     }
 }

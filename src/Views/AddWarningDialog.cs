@@ -51,7 +51,7 @@ public sealed class AddWarningDialog : Window
 
         var box = new TextBox
         {
-            MaxLength = 100, Margin = new Thickness(0, 10, 0, 0),
+            MaxLength = Settings.WarningMax, Margin = new Thickness(0, 10, 0, 0),
             Padding = new Thickness(6, 5, 6, 5), FontSize = 13,
         };
         panel.Children.Add(box);
