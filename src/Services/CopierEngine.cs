@@ -52,12 +52,12 @@ public sealed class CopierEngine
     /// A false return means the instruction could not be queued; Send then logs it and records
     /// nothing in flight.
     /// </summary>
-    readonly Func<object, bool> send;                       // queue an instruction to an MT5DLL
+    readonly Func<object, bool> send;                       // queue an instruction to an MT5 terminal
     /// <summary>
     /// Keyed the same way as rule.Source and rule.Receiver; a null result is reported by Ready as
     /// an offline account.
     /// </summary>
-    readonly Func<string, Snapshot?> account;               // latest snapshot for an MT5DLL
+    readonly Func<string, Snapshot?> account;               // latest snapshot for an account
     /// <summary>
     /// A null folder makes Sync stop silently for that rule, before any adoption or command.
     /// </summary>
