@@ -9,7 +9,7 @@ next to this file as it changes, and a run starts from that file when it exists 
 afresh from terminals.json).
 
 Out (stdout): about every two seconds one snapshot line per terminal, in the JSON of Snapshot
-(src/Core/models.cs), and one {"path", "result"} line per answered command.
+(src/Core/Models.cs), and one {"path", "result"} line per answered command.
 In (stdin): one JSON command per line (symbols, modify, close, open, size, history, release,
 resume). release and resume are not answered; a line that is not a JSON object is ignored.
 DORVEZA_ONLY_TERMINAL in the environment confines it to the terminal with that exe path.
